@@ -1,0 +1,14 @@
+using System.Windows.Forms;
+using System.Data.Odbc;
+using FlexCel.Core;
+using FlexCel.Render;
+
+namespace ScriptingInterface {
+    /// <summary>
+    /// Scripts are selected by an integer passed to either method, each returning a string.
+    /// </summary>
+    public interface IScriptType1 {
+        string RunScript(int value);
+        string RunScriptX(int value);
+    }
+}
