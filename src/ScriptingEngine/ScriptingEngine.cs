@@ -91,7 +91,8 @@ namespace ScriptingEngine
             parameters.OutputAssembly = GetAssemblyName(code);
             parameters.ReferencedAssemblies.Add("System.dll");
             parameters.ReferencedAssemblies.Add("System.Data.dll");
-            parameters.ReferencedAssemblies.Add("System.XML.dll");
+            parameters.ReferencedAssemblies.Add("System.Xml.dll");
+            parameters.ReferencedAssemblies.Add("System.Core.dll");
             parameters.ReferencedAssemblies.Add("System.Windows.Forms.dll");
             // Scripts can only use types from these assemblies; the interface library is loaded
             // from the application folder.

@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.Data.Odbc;
 using FlexCel.Core;
-using FlexCel.Render;
 
 namespace ScriptingInterface {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using FlexCel.Core;
-using FlexCel.Render;
 using ScriptingEngine;
 using System.Data.Odbc;
 
@@ -62,6 +61,15 @@ namespace tellaRo {
             Action = action;
             Cell = cell;
         }
+    }
+
+    public class xlsRegion {
+        public string Name { get; set; }
+        public int FirstRow { get; set; }
+        public int LastRow { get; set; }
+        public int ColumnsNo { get; set; }
+
+        public xlsRegion() {}
     }
 
     public class XlsRow {

@@ -8,7 +8,6 @@ using FlexCel.XlsAdapter;
 using ILStandardLIB;
 using ILVSLib;
 using ScriptingEngine;
-using ReportScript;
 
 
 /*
