@@ -170,7 +170,7 @@ namespace FlexCel.XlsAdapter
             if (c == null)
             {
                 IDrawing d = Sheet.CreateDrawingPatriarch();
-                c = d.CreateCellComment(d.CreateAnchor(0, 0, 0, 0, col, row - 1, col + 2, row + 2));
+                c = d.CreateCellComment(d.CreateAnchor(0, 0, 0, 0, col - 1, row - 1, col + 1, row + 2));
                 Cell(row, col, true).CellComment = c;
             }
             c.String = m_Book.GetCreationHelper().CreateRichTextString(text);
@@ -266,14 +266,31 @@ namespace FlexCel.XlsAdapter
             }
         }
 
+        // moves the rows from the first one down to the last by offset rows, with their heights
+        private void ShiftRows(int first, int offset)
+        {
+            TXlsCellRange range = new TXlsCellRange(first, 1, Sheet.LastRowNum + 1, TXlsCellRange.FullRange().Right);
+            if (Sheet.PhysicalNumberOfRows == 0 || range.Top > range.Bottom)
+                return;
+            List<CellCopy> cells = ReadRange(Sheet, range);
+            Dictionary<int, int> heights = new Dictionary<int, int>();
+            foreach (IRow r in Sheet)
+                if (r.RowNum + 1 >= first)
+                    heights[r.RowNum + 1 + offset] = r.Height;
+            ClearRange(range);
+            WriteRange(cells, m_Book, first + offset, 1);
+            foreach (KeyValuePair<int, int> h in heights)
+                SetRowHeight(h.Key, h.Value);
+        }
+
         public override void InsertAndCopyRange(TXlsCellRange source, int row, int col, int count, TFlxInsertMode mode, TRangeCopyMode copyMode, ExcelFile sourceFile, int sourceSheet)
         {
             XlsFile from = (XlsFile)sourceFile;
             // read first: the source may be this sheet
             List<CellCopy> cells = ReadRange(from.m_Book.GetSheetAt(sourceSheet - 1), source);
             int rows = source.Bottom - source.Top + 1;
-            if (mode == TFlxInsertMode.ShiftRowDown && Sheet.PhysicalNumberOfRows > 0 && row - 1 <= Sheet.LastRowNum)
-                Sheet.ShiftRows(row - 1, Sheet.LastRowNum, rows * count);
+            if (mode == TFlxInsertMode.ShiftRowDown)
+                ShiftRows(row, rows * count);
             for (int i = 0; i < count; i++)
                 WriteRange(cells, from.m_Book, row + i * rows, col);
         }
@@ -282,8 +299,8 @@ namespace FlexCel.XlsAdapter
         {
             ClearRange(range);
             // NoneDown moves the rows below the range up
-            if (mode == TFlxInsertMode.NoneDown && range.Bottom <= Sheet.LastRowNum)
-                Sheet.ShiftRows(range.Bottom, Sheet.LastRowNum, range.Top - range.Bottom - 1);
+            if (mode == TFlxInsertMode.NoneDown)
+                ShiftRows(range.Bottom + 1, range.Top - range.Bottom - 1);
         }
 
         public override void MoveRange(TXlsCellRange range, int row, int col, TFlxInsertMode mode)
@@ -357,8 +374,13 @@ namespace FlexCel.XlsAdapter
             p.GetCTPicture().nvPicPr.cNvPicPr.picLocks.noChangeAspect = properties.LockAspectRatio;
             a.editAs = properties.Anchor.AnchorType == TFlxAnchorType.DontMoveAndDontResize ? ST_EditAs.absolute : ST_EditAs.twoCell;
             a.editAsSpecified = true;
-            a.from.colOff = properties.Anchor.Dx1 * XSSFShape.EMU_PER_PIXEL;
-            a.from.rowOff = properties.Anchor.Dy1 * XSSFShape.EMU_PER_PIXEL;
+            // the image keeps its size
+            long dx = properties.Anchor.Dx1 * XSSFShape.EMU_PER_PIXEL - a.from.colOff;
+            long dy = properties.Anchor.Dy1 * XSSFShape.EMU_PER_PIXEL - a.from.rowOff;
+            a.from.colOff += dx;
+            a.to.colOff += dx;
+            a.from.rowOff += dy;
+            a.to.rowOff += dy;
         }
 
         public override int ObjectCount { get { return Objects.Count; } }
