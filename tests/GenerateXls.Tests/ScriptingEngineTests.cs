@@ -1,0 +1,25 @@
+using System.Reflection;
+using Xunit;
+
+namespace GenerateXls.Tests
+{
+    public class ScriptingEngineTests
+    {
+        private const string Counter = "namespace Counting { public class C { private int n; public object Next(object p) { return ++n + (string)p; } } }";
+
+        [Fact]
+        public void CompilesOncePerNamespaceAndKeepsOneInstanceForStatefulCalls()
+        {
+            ScriptingEngine.ScriptingEngine se = new ScriptingEngine.ScriptingEngine();
+            Assembly a = se.GetAssembly(Counter);
+            Assert.Same(a, se.GetAssembly(Counter.Replace("++n", "n--")));
+            object r = null;
+            Assert.True(se.ExecuteMethod(a, "Next", "x", ref r));
+            Assert.True(se.ExecuteMethod(a, "Next", "x", ref r));
+            Assert.Equal("1x", r);
+            Assert.False(se.ExecuteMethod(a, "Missing", "x", ref r));
+            Assert.Equal("1y", se.ExecuteMethod(a, "Next", "y"));
+            Assert.Equal("2y", se.ExecuteMethod(a, "Next", "y"));
+        }
+    }
+}
