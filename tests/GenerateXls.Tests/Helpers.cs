@@ -5,7 +5,7 @@ using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Xunit;
 
-// the script engine writes each compiled script next to the working folder
+// the script engine writes each compiled script to the working folder under the same name
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GenerateXls.Tests
@@ -17,6 +17,13 @@ namespace GenerateXls.Tests
     static class H
     {
         public static string Dir = Path.Combine(Path.GetTempPath(), "GenerateXlsTests");
+
+        // the script engine writes each compiled script to the working folder
+        static H()
+        {
+            Directory.CreateDirectory(Dir);
+            Directory.SetCurrentDirectory(Dir);
+        }
 
         public static string File(string name)
         {

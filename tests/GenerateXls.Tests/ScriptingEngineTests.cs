@@ -7,6 +7,11 @@ namespace GenerateXls.Tests
     {
         private const string Counter = "namespace Counting { public class C { private int n; public object Next(object p) { return ++n + (string)p; } } }";
 
+        public ScriptingEngineTests()
+        {
+            System.IO.Directory.SetCurrentDirectory(H.Dir);
+        }
+
         [Fact]
         public void CompilesOncePerNamespaceAndKeepsOneInstanceForStatefulCalls()
         {
