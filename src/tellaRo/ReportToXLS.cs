@@ -1150,10 +1150,10 @@ namespace tellaRo
 
             ExecScriptFunc("RegionAfterPrint");
 
-            // The first output row of the sheet gets the SheetCode comment, which GetSheetByCode
-            // later uses to find the sheet by code.
+            // The first output row of the sheet gets the SheetCode in front of its row tokens,
+            // which GetSheetByCode later uses to find the sheet by code.
             if (firstRow && (lastRow > 0))
-                xls.SetComment(1, 1, string.Format("{0}={1};", SheetCode, m_ReportScriptParams.SheetCode));
+                xls.SetComment(1, 1, string.Format("{0}={1};", SheetCode, m_ReportScriptParams.SheetCode) + GetRowComments(xls, 1, 0));
         }
 
         private bool GetRegion(ExcelFile xls, ref int templateRow, ref int startingRow, ref int endingRow, ref string tableName, ref string sheetTable, ref string regionName)
