@@ -16,7 +16,7 @@ namespace GenerateXls.Tests
     /// </summary>
     static class H
     {
-        public static string Dir = Path.Combine(Path.GetTempPath(), "GenerateXlsTests");
+        public static string Dir = Path.Combine(Path.GetTempPath(), "GenerateXlsTests" + System.Diagnostics.Process.GetCurrentProcess().Id);
 
         // the script engine writes each compiled script to the working folder
         static H()

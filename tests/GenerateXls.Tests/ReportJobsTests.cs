@@ -75,11 +75,11 @@ namespace GenerateXls.Tests
                 H.Sheet("L1", "<#Region#>@<#SheetCode=C1#>", "|FTXT(Name)", "<#EndRegion#>",
                     "<#Region=Lines#>|<#Table=T#>", "@<#Code=T.Name#>|<#T.Name#>|<#T.Qty#>", "<#EndRegion#>",
                     "<#Region#>", "|<#T.Qty(Name='ink')#>@<#CellName=InkQty#>|<#FCellValue(AnyRow(Code)=\"cap\";C;0)#>|<#FCellValue(AnyRow(Code)=\"none\";C;7)#>|<#FCellValue(CellName=InkQty)#>", "<#EndRegion#>"),
-                H.Sheet("L2", "<#Region=Ref#>|<#SheetTable=L(C1;L.Code<>\"ink\")#>", "|<#L.Code#>|<#FCellRef(L;C)#>", "<#EndRegion#>"));
+                H.Sheet("L2", "<#Region=Ref#>|<#SheetTable=L(C1;L.Code<>\"ink\")#>", "|<#L.Code#>|<#FCellRef(L;C)#>|<#FCellRef(L;C;L.Code<>\"\")#>", "<#EndRegion#>"));
             IWorkbook wb = H.Run(Items(), tpl, null);
             Assert.Equal("5: |2|=C4|=7|=InkQty\n", H.Rows(wb, 0).Split(new[] { "\n" }, 5, StringSplitOptions.None)[4]);
             Assert.Equal("'L1'!$B$5", wb.GetName("InkQty").RefersToFormula);
-            Assert.Equal("1: |pen|='L1'!C2\n2: |cap|='L1'!C4\n", H.Rows(wb, 1));
+            Assert.Equal("1: |pen|='L1'!C2|='L1'!C2+'L1'!C3+'L1'!C4\n2: |cap|='L1'!C4|='L1'!C2+'L1'!C3+'L1'!C4\n", H.Rows(wb, 1));
         }
 
         [Fact]

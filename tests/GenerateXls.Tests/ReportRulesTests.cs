@@ -1,0 +1,34 @@
+using System;
+using System.Data;
+using NPOI.SS.UserModel;
+using Xunit;
+
+namespace GenerateXls.Tests
+{
+    public class ReportRulesTests
+    {
+        [Fact]
+        public void SumsFollowDroppedRowsAndJoinRowRuns()
+        {
+            DataSet ds = new DataSet();
+            ds.Table("T", "Grp,Qty:int", new object[] { "A", 3 }, new object[] { "B", 2 }, new object[] { "A", 5 });
+            string tpl = H.Template(H.Sheet("S", "<#Region#>", "|FTXT(Qty)", "<#EndRegion#>",
+                "<#Region=R#>|<#Table=T#><#DelEmptyRows=true#>", "|<#T.Missing#>", "@<#G=T.Grp#>|<#T.Qty#>|FX(FSum(CurRow(G)=AnyRow(G);B))", "<#EndRegion#>",
+                "<#Region#>", "|FX(FSum(AnyRow(G)<>\"\";B))", "<#EndRegion#>"));
+            IWorkbook wb = H.Run(ds, tpl, null);
+            Assert.Equal("1: |Qty\n2: |3|=SUM(B4)\n3: |2|=0\n4: |5|=SUM(B2)\n5: |=SUM(B2:B4)\n", H.Rows(wb, 0));
+        }
+
+        [Fact]
+        public void FieldValuesAreTypedAndCriteriaPickOneRow()
+        {
+            DataSet ds = new DataSet();
+            ds.Table("D", "N:int,X:double,When:date,Name", new object[] { 1, DBNull.Value, new DateTime(2026, 1, 2), "a" }, new object[] { 2, 2.5, DBNull.Value, "b" });
+            string tpl = H.Template(H.Sheet("S", "<#Region=R#>|<#Table=D#>", "|<#D.N#>|<#D.X#>|<#D.When#>|<#D.Name(N=2)#>", "<#EndRegion#>",
+                "<#Region#>", "|<#D.Name(N>0)#>|<#D.Name#>|<#D.Name(N=2)#>", "<#EndRegion#>"));
+            ISheet sh = H.Run(ds, tpl, null).GetSheetAt(0);
+            Assert.Equal("1: |1|0|46024|a\n2: |2|2.5||b\n3: |||b\n", H.Rows(sh));
+            Assert.Equal(CellType.Numeric, sh.GetRow(0).GetCell(1).CellType);
+        }
+    }
+}
