@@ -29,6 +29,12 @@ namespace FlexCel.XlsAdapter
 
         private IWorkbook m_Book;
         private int m_ActiveSheet;
+        // the cell comments of each sheet by (row, col); NPOI reads every comment of a sheet to
+        // remove one row, so they are kept here and handed to NPOI when the file is saved
+        private List<Dictionary<Tuple<int, int>, string>> m_Comments;
+        // ColCount of the active sheet, -1 once cells are added; removing cells leaves it as it
+        // was, which the callers (row deletes, comment clearing) take as the sheet's width
+        private int m_ColCount = -1;
         // styles of other workbooks already copied into this one
         private Dictionary<Tuple<IWorkbook, short>, ICellStyle> m_CopiedStyles = new Dictionary<Tuple<IWorkbook, short>, ICellStyle>();
 
@@ -44,7 +50,7 @@ namespace FlexCel.XlsAdapter
             m_Book = new XSSFWorkbook();
             for (int i = 1; i <= sheetCount; i++)
                 m_Book.CreateSheet("Sheet" + i);
-            m_ActiveSheet = 1;
+            LoadComments();
         }
 
         public void Open(string fileName)
@@ -52,12 +58,50 @@ namespace FlexCel.XlsAdapter
             // read whole, so that the same file can be saved over
             using (FileStream fs = File.OpenRead(fileName))
                 m_Book = WorkbookFactory.Create(fs);
-            m_ActiveSheet = 1;
+            LoadComments();
+        }
+
+        private void LoadComments()
+        {
+            ActiveSheet = 1;
+            m_Comments = new List<Dictionary<Tuple<int, int>, string>>();
+            foreach (ISheet sheet in m_Book)
+            {
+                Dictionary<Tuple<int, int>, string> comments = new Dictionary<Tuple<int, int>, string>();
+                foreach (KeyValuePair<CellAddress, IComment> c in sheet.GetCellComments())
+                    comments[Tuple.Create(c.Key.Row + 1, c.Key.Column + 1)] = c.Value.String.String;
+                m_Comments.Add(comments);
+            }
+        }
+
+        // NPOI's comments made equal to the kept ones
+        private void SaveComments()
+        {
+            for (int i = 0; i < m_Comments.Count; i++)
+            {
+                ISheet sheet = m_Book.GetSheetAt(i);
+                Dictionary<CellAddress, IComment> saved = sheet.GetCellComments();
+                foreach (CellAddress a in saved.Keys)
+                    if (!m_Comments[i].ContainsKey(Tuple.Create(a.Row + 1, a.Column + 1)))
+                        Cell(sheet, a.Row + 1, a.Column + 1, true).RemoveCellComment();
+                foreach (KeyValuePair<Tuple<int, int>, string> c in m_Comments[i])
+                {
+                    IComment comment;
+                    if (!saved.TryGetValue(new CellAddress(c.Key.Item1 - 1, c.Key.Item2 - 1), out comment))
+                    {
+                        IDrawing d = sheet.CreateDrawingPatriarch();
+                        comment = d.CreateCellComment(d.CreateAnchor(0, 0, 0, 0, c.Key.Item2 - 1, c.Key.Item1 - 1, c.Key.Item2 + 1, c.Key.Item1 + 2));
+                        Cell(sheet, c.Key.Item1, c.Key.Item2, true).CellComment = comment;
+                    }
+                    comment.String = m_Book.GetCreationHelper().CreateRichTextString(c.Value);
+                }
+            }
         }
 
         private ISheet Sheet { get { return m_Book.GetSheetAt(m_ActiveSheet - 1); } }
+        private Dictionary<Tuple<int, int>, string> Comments { get { return m_Comments[m_ActiveSheet - 1]; } }
 
-        public override int ActiveSheet { get { return m_ActiveSheet; } set { m_ActiveSheet = value; } }
+        public override int ActiveSheet { get { return m_ActiveSheet; } set { m_ActiveSheet = value; m_ColCount = -1; } }
         public override string ActiveSheetByName { get { return Sheet.SheetName; } }
         public override int SheetCount { get { return m_Book.NumberOfSheets; } }
         public override int RowCount { get { return Sheet.PhysicalNumberOfRows == 0 ? 0 : Sheet.LastRowNum + 1; } }
@@ -66,22 +110,28 @@ namespace FlexCel.XlsAdapter
         {
             get
             {
-                int count = 0;
-                foreach (IRow r in Sheet)
-                    count = Math.Max(count, r.LastCellNum);
-                return count;
+                if (m_ColCount < 0)
+                {
+                    m_ColCount = 0;
+                    foreach (IRow r in Sheet)
+                        m_ColCount = Math.Max(m_ColCount, r.LastCellNum);
+                }
+                return m_ColCount;
             }
         }
 
-        private ICell Cell(int row, int col, bool create)
+        private ICell Cell(ISheet sheet, int row, int col, bool create)
         {
-            IRow r = Sheet.GetRow(row - 1);
+            IRow r = sheet.GetRow(row - 1);
             if (r == null && create)
-                r = Sheet.CreateRow(row - 1);
+                r = sheet.CreateRow(row - 1);
             if (r == null)
                 return null;
             ICell c = r.GetCell(col - 1);
-            return (c == null && create) ? r.CreateCell(col - 1) : c;
+            if (c != null || !create)
+                return c;
+            m_ColCount = -1;
+            return r.CreateCell(col - 1);
         }
 
         private static object CellValue(ICell cell)
@@ -121,12 +171,12 @@ namespace FlexCel.XlsAdapter
 
         public override object GetCellValue(int row, int col)
         {
-            return CellValue(Cell(row, col, false));
+            return CellValue(Cell(Sheet, row, col, false));
         }
 
         public override void SetCellValue(int row, int col, object value, int xf)
         {
-            ICell cell = Cell(row, col, true);
+            ICell cell = Cell(Sheet, row, col, true);
             SetCell(cell, value);
             if (xf >= 0)
                 cell.CellStyle = m_Book.GetCellStyleAt(xf);
@@ -134,7 +184,7 @@ namespace FlexCel.XlsAdapter
 
         public override void SetCellFormat(int row, int col, int xf)
         {
-            Cell(row, col, true).CellStyle = m_Book.GetCellStyleAt(xf);
+            Cell(Sheet, row, col, true).CellStyle = m_Book.GetCellStyleAt(xf);
         }
 
         public override TFlxFormat GetDefaultFormat
@@ -152,28 +202,16 @@ namespace FlexCel.XlsAdapter
 
         public override TRichString GetComment(int row, int col)
         {
-            if (row < 1 || col < 1)
-                return null;
-            IComment c = Sheet.GetCellComment(new CellAddress(row - 1, col - 1));
-            return c == null ? null : new TRichString(c.String.String);
+            string text;
+            return Comments.TryGetValue(Tuple.Create(row, col), out text) ? new TRichString(text) : null;
         }
 
         public override void SetComment(int row, int col, string text)
         {
-            IComment c = Sheet.GetCellComment(new CellAddress(row - 1, col - 1));
             if (string.IsNullOrEmpty(text))
-            {
-                if (c != null)
-                    Cell(row, col, true).RemoveCellComment();
-                return;
-            }
-            if (c == null)
-            {
-                IDrawing d = Sheet.CreateDrawingPatriarch();
-                c = d.CreateCellComment(d.CreateAnchor(0, 0, 0, 0, col - 1, row - 1, col + 1, row + 2));
-                Cell(row, col, true).CellComment = c;
-            }
-            c.String = m_Book.GetCreationHelper().CreateRichTextString(text);
+                Comments.Remove(Tuple.Create(row, col));
+            else
+                Comments[Tuple.Create(row, col)] = text;
         }
 
         public override void SetNamedRange(TXlsNamedRange range)
@@ -203,8 +241,9 @@ namespace FlexCel.XlsAdapter
         }
 
         // the cells and the comments of a range
-        private static List<CellCopy> ReadRange(ISheet sheet, TXlsCellRange range)
+        private List<CellCopy> ReadRange(int sheetIndex, TXlsCellRange range)
         {
+            ISheet sheet = m_Book.GetSheetAt(sheetIndex - 1);
             List<CellCopy> cells = new List<CellCopy>();
             for (int r = range.Top; r <= Math.Min(range.Bottom, sheet.LastRowNum + 1); r++)
             {
@@ -214,9 +253,9 @@ namespace FlexCel.XlsAdapter
                         if (InRange(range, r, c.ColumnIndex + 1))
                             cells.Add(new CellCopy() { Row = r - range.Top, Col = c.ColumnIndex + 1 - range.Left, Value = CellValue(c), Style = c.CellStyle });
             }
-            foreach (KeyValuePair<CellAddress, IComment> c in sheet.GetCellComments())
-                if (InRange(range, c.Key.Row + 1, c.Key.Column + 1))
-                    cells.Add(new CellCopy() { Row = c.Key.Row + 1 - range.Top, Col = c.Key.Column + 1 - range.Left, Comment = c.Value.String.String });
+            foreach (KeyValuePair<Tuple<int, int>, string> c in m_Comments[sheetIndex - 1])
+                if (InRange(range, c.Key.Item1, c.Key.Item2))
+                    cells.Add(new CellCopy() { Row = c.Key.Item1 - range.Top, Col = c.Key.Item2 - range.Left, Comment = c.Value });
             return cells;
         }
 
@@ -241,7 +280,7 @@ namespace FlexCel.XlsAdapter
                     SetComment(row + c.Row, col + c.Col, c.Comment);
                 else
                 {
-                    ICell cell = Cell(row + c.Row, col + c.Col, true);
+                    ICell cell = Cell(Sheet, row + c.Row, col + c.Col, true);
                     SetCell(cell, c.Value);
                     cell.CellStyle = CopiedStyle(c.Style, from);
                 }
@@ -250,9 +289,9 @@ namespace FlexCel.XlsAdapter
         // empties the cells of the range, without moving others
         private void ClearRange(TXlsCellRange range)
         {
-            foreach (CellAddress a in new List<CellAddress>(Sheet.GetCellComments().Keys))
-                if (InRange(range, a.Row + 1, a.Column + 1))
-                    Cell(a.Row + 1, a.Column + 1, true).RemoveCellComment();
+            foreach (Tuple<int, int> c in new List<Tuple<int, int>>(Comments.Keys))
+                if (InRange(range, c.Item1, c.Item2))
+                    Comments.Remove(c);
             for (int r = Math.Min(range.Bottom, Sheet.LastRowNum + 1); r >= range.Top; r--)
             {
                 IRow row = Sheet.GetRow(r - 1);
@@ -272,7 +311,7 @@ namespace FlexCel.XlsAdapter
             TXlsCellRange range = new TXlsCellRange(first, 1, Sheet.LastRowNum + 1, TXlsCellRange.FullRange().Right);
             if (Sheet.PhysicalNumberOfRows == 0 || range.Top > range.Bottom)
                 return;
-            List<CellCopy> cells = ReadRange(Sheet, range);
+            List<CellCopy> cells = ReadRange(m_ActiveSheet, range);
             Dictionary<int, int> heights = new Dictionary<int, int>();
             foreach (IRow r in Sheet)
                 if (r.RowNum + 1 >= first)
@@ -287,7 +326,7 @@ namespace FlexCel.XlsAdapter
         {
             XlsFile from = (XlsFile)sourceFile;
             // read first: the source may be this sheet
-            List<CellCopy> cells = ReadRange(from.m_Book.GetSheetAt(sourceSheet - 1), source);
+            List<CellCopy> cells = from.ReadRange(sourceSheet, source);
             int rows = source.Bottom - source.Top + 1;
             if (mode == TFlxInsertMode.ShiftRowDown)
                 ShiftRows(row, rows * count);
@@ -305,7 +344,7 @@ namespace FlexCel.XlsAdapter
 
         public override void MoveRange(TXlsCellRange range, int row, int col, TFlxInsertMode mode)
         {
-            List<CellCopy> cells = ReadRange(Sheet, range);
+            List<CellCopy> cells = ReadRange(m_ActiveSheet, range);
             ClearRange(range);
             WriteRange(cells, m_Book, row, col);
         }
@@ -438,7 +477,10 @@ namespace FlexCel.XlsAdapter
             if (fileFormat == TFileFormats.Xls)
                 book = ToXls();
             else
+            {
+                SaveComments();
                 ((XSSFWorkbook)m_Book).WorkbookType = fileFormat == TFileFormats.Xlsm ? XSSFWorkbookType.XLSM : XSSFWorkbookType.XLSX;
+            }
             using (FileStream fs = File.Create(fileName))
                 book.Write(fs, false);
         }

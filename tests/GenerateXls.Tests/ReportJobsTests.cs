@@ -50,7 +50,7 @@ namespace GenerateXls.Tests
                 "@<#RowCode=Cheap#>|<#T.Name#>", ">>note|<#T.Name#>", "@<#G=T.Grp#><#Q=T.Qty#>|<#T.Qty#>", "|<#T.Missing#>", "<#EndRegion#>"));
             IWorkbook wb = H.Run(Items(), tpl, script, sheet: "S");
             Assert.Equal("1: |3\n2: |ink\n3: |2\n4: |cap\n5: |5\n", H.Rows(wb, 0));
-            Assert.Equal("G=B;Q=2", wb.GetSheetAt(0).GetCellComment(2, 0).String.String);
+            Assert.Equal("G=B;Q=2", wb.GetSheetAt(0).GetCellComment(new NPOI.SS.Util.CellAddress(2, 0)).String.String);
         }
 
         private const string RateScript = @"namespace S2 { public class S {
