@@ -457,16 +457,17 @@ namespace FlexCel.XlsAdapter
             foreach (ISheet from in m_Book)
             {
                 ISheet to = xls.GetSheet(from.SheetName);
+                int cols = 0;
                 foreach (IRow r in from)
                 {
                     IRow row = to.CreateRow(r.RowNum);
                     row.Height = r.Height;
                     foreach (ICell c in r)
-                    {
                         SetCell(row.CreateCell(c.ColumnIndex), CellValue(c));
-                        to.SetColumnWidth(c.ColumnIndex, from.GetColumnWidth(c.ColumnIndex));
-                    }
+                    cols = Math.Max(cols, r.LastCellNum);
                 }
+                for (int c = 0; c < cols; c++)
+                    to.SetColumnWidth(c, from.GetColumnWidth(c));
             }
             return xls;
         }
