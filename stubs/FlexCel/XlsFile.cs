@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 
 using FlexCel.Core;
 using NPOI.HSSF.UserModel;
@@ -155,9 +156,13 @@ namespace FlexCel.XlsAdapter
             return null;
         }
 
-        // null and "" leave the cell empty; a value of no other type throws
+        // null, DBNull and "" leave the cell empty; a value of no other type throws and leaves
+        // the cell as it was
         private static void SetCell(ICell cell, object value)
         {
+            if (value is DBNull)
+                value = null;
+            double number = value == null || value is string || value is bool || value is TFormula ? 0 : Convert.ToDouble(value);
             cell.SetBlank();
             if (value is TFormula)
                 cell.SetCellFormula((value as TFormula).Text.Substring(1));
@@ -166,7 +171,7 @@ namespace FlexCel.XlsAdapter
             else if (value is bool)
                 cell.SetCellValue((bool)value);
             else if (value != null && !(value is string))
-                cell.SetCellValue(Convert.ToDouble(value));
+                cell.SetCellValue(number);
         }
 
         public override object GetCellValue(int row, int col)
@@ -448,12 +453,20 @@ namespace FlexCel.XlsAdapter
             m_Book.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
         }
 
-        // a BIFF8 copy: sheet names, values, formulas, column widths and row heights
+        // a BIFF8 copy: sheet names, defined names, values, formulas, column widths and row heights
         private IWorkbook ToXls()
         {
             HSSFWorkbook xls = new HSSFWorkbook();
             foreach (ISheet from in m_Book)
                 xls.CreateSheet(from.SheetName);
+            // built-in names (print areas and the like) are left out
+            foreach (IName from in m_Book.GetAllNames().Where(n => !n.NameName.StartsWith("_xlnm.")))
+            {
+                IName name = xls.CreateName();
+                name.NameName = from.NameName;
+                name.SheetIndex = from.SheetIndex;
+                name.RefersToFormula = from.RefersToFormula;
+            }
             foreach (ISheet from in m_Book)
             {
                 ISheet to = xls.GetSheet(from.SheetName);

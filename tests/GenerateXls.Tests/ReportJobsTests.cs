@@ -47,9 +47,12 @@ namespace GenerateXls.Tests
                     foreach (XlsRow r in p.TemplateXlsRows) r.IsHidden = r.Code == ""Cheap"" && (double)p.RegionCurDataRow[""Price""] < 2;
                     return null; } } }");
             string tpl = H.Template(H.Sheet("S", "<#Region=R#>|<#Table=T#><#DelEmptyRows=true#>",
-                "@<#RowCode=Cheap#>|<#T.Name#>", ">>note|<#T.Name#>", "@<#G=T.Grp#><#Q=T.Qty#>|<#T.Qty#>", "|<#T.Missing#>", "<#EndRegion#>"));
-            IWorkbook wb = H.Run(Items(), tpl, script, sheet: "S");
-            Assert.Equal("1: |3\n2: |ink\n3: |2\n4: |cap\n5: |5\n", H.Rows(wb, 0));
+                "@<#RowCode=Cheap#>|<#T.Name#>", ">>note|<#T.Name#>", "@<#G=T.Grp#><#Q=T.Qty#>|<#T.Qty#>", "|<#T.Missing#>", "|<#T.Note#>", "<#EndRegion#>"));
+            DataSet ds = Items();
+            ds.Tables["T"].Columns.Add("Note");
+            ds.Tables["T"].Rows[1]["Note"] = "refill";
+            IWorkbook wb = H.Run(ds, tpl, script, sheet: "S");
+            Assert.Equal("1: |3\n2: |ink\n3: |2\n4: |refill\n5: |cap\n6: |5\n", H.Rows(wb, 0));
             Assert.Equal("G=B;Q=2", wb.GetSheetAt(0).GetCellComment(new NPOI.SS.Util.CellAddress(2, 0)).String.String);
         }
 
@@ -152,12 +155,13 @@ namespace GenerateXls.Tests
         [InlineData("out.xls", "HSSFWorkbook", false)]
         public void SavesInTheFormatOfTheFileName(string name, string kind, bool macros)
         {
-            string tpl = H.Template(H.Sheet("Sheet", "<#Region=Lines#>|<#Table=T#>", "|<#T.Name#>|<#T.Qty#>|FX(T.Qty*2)", "<#EndRegion#>"));
+            string tpl = H.Template(H.Sheet("Sheet", "<#Region=Lines#>|<#Table=T#>", "|<#T.Name#>|<#T.Qty#>|FX(T.Qty*2)", "<#EndRegion#>",
+                "<#Region#>", "|<#T.Qty(Name='ink')#>@<#CellName=InkQty#>|<#FCellValue(CellName=InkQty)#>", "<#EndRegion#>"));
             IWorkbook wb = H.Run(Items(), tpl, null, name);
             Assert.Equal(kind, wb.GetType().Name);
             Assert.Equal(macros, wb is NPOI.XSSF.UserModel.XSSFWorkbook && ((NPOI.XSSF.UserModel.XSSFWorkbook)wb).IsMacroEnabled());
             Assert.Equal("Sheet", wb.GetSheetName(0));
-            Assert.Equal("1: |pen|3|=3*2\n2: |ink|2|=2*2\n3: |cap|5|=5*2\n", H.Rows(wb, 0));
+            Assert.Equal("1: |pen|3|=3*2\n2: |ink|2|=2*2\n3: |cap|5|=5*2\n4: |2|=InkQty\n", H.Rows(wb, 0));
         }
     }
 }
