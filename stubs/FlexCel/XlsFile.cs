@@ -162,7 +162,8 @@ namespace FlexCel.XlsAdapter
         {
             if (value is DBNull)
                 value = null;
-            double number = value == null || value is string || value is bool || value is TFormula ? 0 : Convert.ToDouble(value);
+            bool isNumber = value != null && !(value is string || value is bool || value is TFormula);
+            double number = isNumber ? Convert.ToDouble(value) : 0;
             cell.SetBlank();
             if (value is TFormula)
                 cell.SetCellFormula((value as TFormula).Text.Substring(1));
@@ -170,7 +171,7 @@ namespace FlexCel.XlsAdapter
                 cell.SetCellValue((string)value);
             else if (value is bool)
                 cell.SetCellValue((bool)value);
-            else if (value != null && !(value is string))
+            else if (isNumber)
                 cell.SetCellValue(number);
         }
 
