@@ -15,7 +15,7 @@ namespace ScriptingEngine
     {
         // compiled script assemblies
         private List<Assembly> m_Assemblies = new List<Assembly>();
-        // instances of the script types, by type name
+        // instances of the script types, by assembly-qualified type name
         private Dictionary<string, object> m_Types = new Dictionary<string, object>();
 
         public ScriptingEngine() {}
@@ -57,7 +57,7 @@ namespace ScriptingEngine
         private int GetAssemblyIdx(string assName)
         {
             for (int i = 0; i < m_Assemblies.Count; i++)
-                if (m_Assemblies[i].FullName.IndexOf(assName, StringComparison.InvariantCultureIgnoreCase) >= 0)
+                if (string.Equals(m_Assemblies[i].GetName().Name, assName, StringComparison.InvariantCultureIgnoreCase))
                     return i;
             return -1;
         }
@@ -108,15 +108,14 @@ namespace ScriptingEngine
         // execute the method on a new instance of the first type that has it
         public bool ExecuteMethod(Assembly ass, string methodName, object param, ref object returnVal)
         {
-            // A fresh instance of each exported type is created, even of types that lack the
-            // method, so every type needs a public parameterless constructor and any state is lost
-            // between calls.
+            // A fresh instance of the type is created on each call, so any state is lost between
+            // calls.
             foreach (Type type in ass.GetExportedTypes())
             {
-                object instance = Activator.CreateInstance(type);
                 MethodInfo method = type.GetMethod(methodName);
-                if (method != null)
+                if (method != null && !type.IsAbstract)
                 {
+                    object instance = Activator.CreateInstance(type);
                     // The method must take exactly one parameter; reflection exceptions are
                     // wrapped in TargetInvocationException.
                     returnVal = method.Invoke(instance, new object[] { param });
@@ -131,19 +130,18 @@ namespace ScriptingEngine
         {
             foreach (Type type in ass.GetExportedTypes())
             {
+                MethodInfo method = type.GetMethod(methodName);
+                if (method == null || type.IsAbstract)
+                    continue;
                 object instance;
-                // Instances are keyed by type name without namespace, so same-named types from
-                // different assemblies share the first instance created.
-                if (m_Types.ContainsKey(type.Name))
-                    instance = m_Types[type.Name];
+                if (m_Types.ContainsKey(type.AssemblyQualifiedName))
+                    instance = m_Types[type.AssemblyQualifiedName];
                 else
                 {
                     instance = Activator.CreateInstance(type);
-                    m_Types.Add(type.Name, instance);
+                    m_Types.Add(type.AssemblyQualifiedName, instance);
                 }
-                MethodInfo method = type.GetMethod(methodName);
-                if (method != null)
-                    return method.Invoke(instance, new object[] { param });
+                return method.Invoke(instance, new object[] { param });
             }
             return null;
         }

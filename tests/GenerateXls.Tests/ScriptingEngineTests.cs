@@ -18,6 +18,7 @@ namespace GenerateXls.Tests
             ScriptingEngine.ScriptingEngine se = new ScriptingEngine.ScriptingEngine();
             Assembly a = se.GetAssembly(Counter);
             Assert.Same(a, se.GetAssembly(Counter.Replace("++n", "n--")));
+            Assert.NotSame(a, se.GetAssembly("public class N { }"));
             object r = null;
             Assert.True(se.ExecuteMethod(a, "Next", "x", ref r));
             Assert.True(se.ExecuteMethod(a, "Next", "x", ref r));
@@ -25,6 +26,7 @@ namespace GenerateXls.Tests
             Assert.False(se.ExecuteMethod(a, "Missing", "x", ref r));
             Assert.Equal("1y", se.ExecuteMethod(a, "Next", "y"));
             Assert.Equal("2y", se.ExecuteMethod(a, "Next", "y"));
+            Assert.Equal("1z", se.ExecuteMethod(se.GetAssembly(Counter.Replace("Counting", "Other")), "Next", "z"));
         }
     }
 }
