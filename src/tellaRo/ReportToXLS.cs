@@ -406,14 +406,15 @@ namespace tellaRo
             formula = string.Format("IF({0};1;0)", formula);
             if (prms != null)
             {
+                // Longest names are replaced first, so a name that is a prefix of another does not
+                // corrupt the longer name.
+                prms.Sort((x, y) => y.Length.CompareTo(x.Length));
                 for (int i = 0; i < prms.Count; i++)
                 {
                     string s = GetRowValue(xls, prms[i], curRow, row);
                     object val = s;
                     if (s == null)
                         return false;
-                    // Plain text replacement also changes any longer name that contains this
-                    // parameter; the parameters are not sorted here.
                     formula = formula.Replace(prms[i], val.ToString());
                 }
             }
@@ -521,11 +522,11 @@ namespace tellaRo
             string val1 = GetValSpec(xls, row, col, FSum, val, true);
             if (!string.IsNullOrEmpty(val1))
             {
-                // The text after the last ";" is the column letter and everything before it is the
+                // The text after the last ";" is the column and everything before it is the
                 // filter. Reversing lets StrUpToToken split at the last ";" even when the filter
-                // itself contains ";".
+                // itself contains ";"; both parts are reversed back.
                 string val2 = ilLIB.ReverseString(val1);
-                string cell = ilStandardLIB.StrUpToToken(ref val2, ";");
+                string cell = ilLIB.ReverseString(ilStandardLIB.StrUpToToken(ref val2, ";"));
                 val2 = ilLIB.ReverseString(val2);
 
                 // The row holding the sum is left out of the scan so the sum never counts its own
@@ -934,13 +935,17 @@ namespace tellaRo
             }
             // The callback's bitmap comes first; without one the field value is read as image
             // bytes, and anything that cannot be decoded leaves the cell without an image.
+            bool fromBytes = img == null;
             if (img == null)
             {
                 try
                 {
-                    MemoryStream ms = new MemoryStream((byte[])value);
-                    ms.Position = 0;
-                    img = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms));
+                    using (MemoryStream ms = new MemoryStream((byte[])value))
+                    {
+                        ms.Position = 0;
+                        using (System.Drawing.Image fromStream = System.Drawing.Image.FromStream(ms))
+                            img = new System.Drawing.Bitmap(fromStream);
+                    }
                 }
                 catch
                 {
@@ -958,6 +963,8 @@ namespace tellaRo
                 p.Anchor.Dx1 = 10;
                 p.Anchor.Dy1 = 5;
                 xls.SetImageProperties(xls.ImageCount, p);
+                if (fromBytes)
+                    img.Dispose();
             } 
         }
 
@@ -1074,7 +1081,7 @@ namespace tellaRo
             for (int i = rowsToDel.Length - 1; i >= 0; i--)
                 if (rowsToDel[i] > 0)
                 {
-                    xls.DeleteRange(new TXlsCellRange(rowsToDel[i], 1, rowsToDel[i], xls.ColCount), TFlxInsertMode.NoneDown);
+                    xls.DeleteRange(new TXlsCellRange(rowsToDel[i], 1, rowsToDel[i], xls.ColCount), TFlxInsertMode.ShiftRowDown);
                     lastRow--;
                     // Rows are deleted from the highest index down, so earlier indexes stay valid;
                     // every pending sum cell at or below a deleted row moves up one to keep
@@ -1221,7 +1228,7 @@ namespace tellaRo
 
         private void MoveRegion(ExcelFile xls, xlsRegion rgn, xlsRegionAction ra)
         {
-            // After the move the source rows are also deleted in full, across every column of the
+            // After the move the source rows are also cleared in full, across every column of the
             // sheet.
             xls.MoveRange(new TXlsCellRange(rgn.FirstRow, 1, rgn.LastRow, rgn.ColumnsNo), ra.Cell.Row, ra.Cell.Col, TFlxInsertMode.ShiftColRight);
             DeleteRegion(xls, rgn);
@@ -1231,7 +1238,7 @@ namespace tellaRo
         {
             bool b = false;
             foreach (XlsCell xc in m_SheetSumCells)
-                SetCellValue(xls, xc.Row, xc.Col, IsFuncX(xls, xc.Row, xc.Col, null, null, true, ref b));
+                SetCellValue(xls, xc.Row, xc.Col, IsFuncX(xls, xc.Row, xc.Col, null, null, true, ref b) ?? IsSumOnFilter(xls, xc.Row, xc.Col, null));
         }
 
         private void DoRegionActions(ExcelFile xls)
@@ -1240,10 +1247,10 @@ namespace tellaRo
             {
                 xlsRegion r = GetRegion(ra.RgnName);
                 if (r != null)
-                    if (ra.Action == RegionMove)
+                    if (string.Compare(ra.Action, RegionMove, true) == 0)
                         MoveRegion(xls, r, ra);
                     else
-                        if (ra.Action == RegionCopy)
+                        if (string.Compare(ra.Action, RegionCopy, true) == 0)
                             CopyRegion(xls, r, ra);
             }
         }

@@ -343,8 +343,8 @@ namespace FlexCel.XlsAdapter
         public override void DeleteRange(TXlsCellRange range, TFlxInsertMode mode)
         {
             ClearRange(range);
-            // NoneDown moves the rows below the range up
-            if (mode == TFlxInsertMode.NoneDown)
+            // ShiftRowDown moves the rows below the range up; NoneDown only clears the range
+            if (mode == TFlxInsertMode.ShiftRowDown)
                 ShiftRows(range.Bottom + 1, range.Top - range.Bottom - 1);
         }
 

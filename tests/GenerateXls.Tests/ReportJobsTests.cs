@@ -92,7 +92,7 @@ namespace GenerateXls.Tests
                 "<#Region#>", "|FTXT(x)|<#FCommand(RegionCopy;Src)#>", "<#EndRegion#>",
                 "<#Region#>", "|FTXT(y)", "|<#FCommand(RegionMove;Src)#>", "<#EndRegion#>"));
             IWorkbook wb = H.Run(Items(), tpl, null);
-            Assert.Equal("1: |x||a|b\n2: |y||c|d\n3: ||a|b\n4: ||c|d\n", H.Rows(wb, 0));
+            Assert.Equal("3: |x||a|b\n4: |y||c|d\n5: ||a|b\n6: ||c|d\n", H.Rows(wb, 0));
         }
 
         [Fact]

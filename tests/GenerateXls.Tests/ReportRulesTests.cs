@@ -14,9 +14,9 @@ namespace GenerateXls.Tests
             ds.Table("T", "Grp,Qty:int", new object[] { "A", 3 }, new object[] { "B", 2 }, new object[] { "A", 5 });
             string tpl = H.Template(H.Sheet("S", "<#Region#>", "|FTXT(Qty)", "<#EndRegion#>",
                 "<#Region=R#>|<#Table=T#><#DelEmptyRows=true#>", "|<#T.Missing#>", "@<#G=T.Grp#>|<#T.Qty#>|FX(FSum(CurRow(G)=AnyRow(G);B))", "<#EndRegion#>",
-                "<#Region#>", "|FX(FSum(AnyRow(G)<>\"\";B))", "<#EndRegion#>"));
+                "<#Region#>", "|FX(FSum(AnyRow(G)<>\"\";B))|<#FSum(AnyRow(G)<>\"\";B)#>|FX(FSum(AnyRow(G)<>\"\";AB))", "<#EndRegion#>"));
             IWorkbook wb = H.Run(ds, tpl, null);
-            Assert.Equal("1: |Qty\n2: |3|=SUM(B4)\n3: |2|=0\n4: |5|=SUM(B2)\n5: |=SUM(B2:B4)\n", H.Rows(wb, 0));
+            Assert.Equal("1: |Qty\n2: |3|=SUM(B4)\n3: |2|=0\n4: |5|=SUM(B2)\n5: |=SUM(B2:B4)|=SUM(B2:B4)|=SUM(AB2:AB4)\n", H.Rows(wb, 0));
         }
 
         [Fact]
