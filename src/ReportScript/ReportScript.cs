@@ -763,7 +763,8 @@ namespace ReportScript
             // RichTextBox is used only to turn the stored RTF into plain lines; each line has its
             // tags replaced before the lines are joined with "\n".
             System.Windows.Forms.RichTextBox richTextBox = new System.Windows.Forms.RichTextBox();
-            richTextBox.LoadFile(new MemoryStream(buf), System.Windows.Forms.RichTextBoxStreamType.RichText);
+            using (MemoryStream ms = new MemoryStream(buf))
+                richTextBox.LoadFile(ms, System.Windows.Forms.RichTextBoxStreamType.RichText);
             string result = "";
             foreach( var line in richTextBox.Lines)
             {
@@ -771,6 +772,7 @@ namespace ReportScript
                 if (strOut != null)
                     result = (result == "" ? strOut.ToString() : result + "\n" + strOut.ToString());
             }
+            richTextBox.Dispose();
             return result;
 	    }
 
