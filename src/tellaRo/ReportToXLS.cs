@@ -936,7 +936,7 @@ namespace tellaRo
             // The callback's bitmap comes first; without one the field value is read as image
             // bytes, and anything that cannot be decoded leaves the cell without an image.
             bool fromBytes = img == null;
-            if (img == null)
+            if (fromBytes)
             {
                 try
                 {
