@@ -299,7 +299,7 @@ namespace tellaRo
                         // parameters; a template function such as FSum(...) is taken whole as one
                         // parameter.
                         if (c == '(' && IsExcelFunc(formula.Substring(i, j - i)))
-                        { // Funci贸n de excel
+                        { // Función de excel
                             hasExcelFunc = true;
                             int cnt = 0;
                             j++;
@@ -326,7 +326,7 @@ namespace tellaRo
                             break;
                         }
                         else if (c == '(' && IsTemplateFunc(formula.Substring(i, j - i)))
-                        { // Funci贸n de template
+                        { // Función de template
                             int cnt = 0;
                             j++;
                             while (j < formula.Length)
@@ -766,7 +766,7 @@ namespace tellaRo
                 res = IsFuncX(xls, row, col, templateVal, dataRow, false, ref isFX);
                 // An FX cell is final even if it returns null; the other tag kinds are not tried.
                 if (isFX)
-                    return res; // No siguo la b煤squeda de resultado ya que fue una <#Fx(FuncionExcel)#>
+                    return res; // No sigo la búsqueda de resultado ya que fue una <#Fx(FuncionExcel)#>
                 if (res == null)
                 {
                     // During the first pass FSum cells keep their template text and are queued,
@@ -904,7 +904,7 @@ namespace tellaRo
                     // A value FlexCel rejects is queued and retried by HandleProblemCells once the
                     // whole book is built; the retry does not queue it again.
                     if (storeErrors)
-                        m_BookProblemCells.Add(new XlsCell(xls.ActiveSheet, row, col, value)); // no se puede ingresar valores num茅ricos directamente. Si no funciona lo tomo como formula.
+                        m_BookProblemCells.Add(new XlsCell(xls.ActiveSheet, row, col, value)); // no se puede ingresar valores numéricos directamente. Si no funciona lo tomo como formula.
                 }
             }
             else if (f != -1)
