@@ -412,10 +412,9 @@ namespace tellaRo
                 for (int i = 0; i < prms.Count; i++)
                 {
                     string s = GetRowValue(xls, prms[i], curRow, row);
-                    object val = s;
                     if (s == null)
                         return false;
-                    formula = formula.Replace(prms[i], val.ToString());
+                    formula = formula.Replace(prms[i], s);
                 }
             }
             // The scratch workbook is one shared cell; every filter check overwrites A1 and
@@ -1263,13 +1262,12 @@ namespace tellaRo
 
         private ExcelFile PrepareExcel(string xlsFilename)
         {
-            ExcelFile xls = null;
             if (File.Exists(xlsFilename))
                 File.Delete(xlsFilename);
             // The output starts as a copy of the template with all cells cleared, which keeps
             // sheets, names and workbook settings, and is saved once before filling.
             File.Copy(m_XlsTemplateFilename, xlsFilename);
-            xls = OpenXls(xlsFilename, false);
+            ExcelFile xls = OpenXls(xlsFilename, false);
             for (int i = 1; i <= m_XlsTemplate.SheetCount; i++)
             {
                 xls.ActiveSheet = i;
