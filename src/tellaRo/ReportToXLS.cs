@@ -439,9 +439,9 @@ namespace tellaRo
                     xls.ActiveSheet = st.SheetId;
                 }
 
-                bool b = false;
+                bool hasExcelFunc = false;
                 List<string> prms = new List<string>();
-                GetFormulaParams(filter, prms, ref b);
+                GetFormulaParams(filter, prms, ref hasExcelFunc);
 
                 string str = "";
                 int oIni = 0;
@@ -813,31 +813,31 @@ namespace tellaRo
             isFX = true;
             
             // Cuando es una referencia de fila relativa necesito que tenga el text.
-            bool b = false;
+            bool hasExcelFunc = false;
             List<string> prms = new List<string>();
 
             val1 = ilLIB.Num2Calc(val1);
-            GetFormulaParams(val1, prms, ref b);
+            GetFormulaParams(val1, prms, ref hasExcelFunc);
 
             if (prms.Count == 0)
                 return PrepareXlsFormula(val1);
 
             bool formula = false;
             bool expNum = false;
-            bool operatorFnd = prms.Count > 1;
+            bool swapped = prms.Count > 1;
 
             // Parameters are sorted longest first before replacement, so a name that is a prefix
             // of another, such as "T.A" and "T.AB", does not corrupt the longer name.
-            while (operatorFnd)
+            while (swapped)
             {
-                operatorFnd = false;
+                swapped = false;
                 for (int i = 0; i < prms.Count - 1; i++)
                     if (prms[i].Length < prms[i + 1].Length)
                     {
                         string p = prms[i];
                         prms[i] = prms[i + 1];
                         prms[i + 1] = p;
-                        operatorFnd = true;
+                        swapped = true;
                         break;
                     }
             }
@@ -859,7 +859,7 @@ namespace tellaRo
                     {
                         expNum = true;
                         s = t.ToString();
-                        if (b)
+                        if (hasExcelFunc)
                             s = "\"" + s + "\"";
                     }
                     val1 = val1.Replace(prms[i], s);
@@ -872,7 +872,7 @@ namespace tellaRo
             // again, and DoSheetSums evaluates it once all rows exist.
             if (val1.IndexOf(FSum, StringComparison.InvariantCultureIgnoreCase) >= 0)
                 return FX + OpeningParenthesis + val1 + ClosingParenthesis;
-            else if ((b || formula) || (prms.Count > 1) || (!expNum && HasOperator(val1)))
+            else if ((hasExcelFunc || formula) || (prms.Count > 1) || (!expNum && HasOperator(val1)))
                 return PrepareXlsFormula(val1);
             else if (ilLIB.IsNumeric(ilLIB.Num2View(val1)))
                 return Convert.ToDouble(ilLIB.Num2View(val1));
@@ -1235,9 +1235,9 @@ namespace tellaRo
 
         private void DoSheetSums(ExcelFile xls)
         {
-            bool b = false;
+            bool isFX = false;
             foreach (XlsCell xc in m_SheetSumCells)
-                SetCellValue(xls, xc.Row, xc.Col, IsFuncX(xls, xc.Row, xc.Col, null, null, true, ref b) ?? IsSumOnFilter(xls, xc.Row, xc.Col, null));
+                SetCellValue(xls, xc.Row, xc.Col, IsFuncX(xls, xc.Row, xc.Col, null, null, true, ref isFX) ?? IsSumOnFilter(xls, xc.Row, xc.Col, null));
         }
 
         private void DoRegionActions(ExcelFile xls)
@@ -1383,9 +1383,9 @@ namespace tellaRo
                 m_SheetTables.Add(st);
                 m_ReportScriptParams.RegionReferenceSheetCode = sCode;
 
-                bool b = false;
+                bool hasExcelFunc = false;
                 List<string> prms = new List<string>();
-                GetFormulaParams(filter, prms, ref b);
+                GetFormulaParams(filter, prms, ref hasExcelFunc);
 
                 // RowCount is read from the referenced sheet; GetSheetProp switches to that sheet
                 // and back.
