@@ -46,17 +46,16 @@ namespace ReportScript
         /// </summary>
         public string ReadToken(string aToken, string aStr, string separator = ";")
         {
-            string[] strArray = aStr.Split(new string[] { separator }, StringSplitOptions.RemoveEmptyEntries);
-            string str = aToken + "=";
-            for (int i = 0; i < strArray.Length; i++)
+            string[] items = aStr.Split(new string[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+            string key = aToken + "=";
+            for (int i = 0; i < items.Length; i++)
             {
-                string str2 = strArray[i].Trim();
-                bool flag = str2.IndexOf(str, StringComparison.OrdinalIgnoreCase) == 0 || str2.IndexOf("[" + str, StringComparison.OrdinalIgnoreCase) == 0;
-                if (flag)
+                string item = items[i].Trim();
+                if (item.IndexOf(key, StringComparison.OrdinalIgnoreCase) == 0 || item.IndexOf("[" + key, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     // Removes the key, the '=' and the optional '[' in one step.
-                    str2 = str2.Remove(0, str.Length + ((str2[0] == '[') ? 1 : 0));
-                    return str2.Trim();
+                    item = item.Remove(0, key.Length + ((item[0] == '[') ? 1 : 0));
+                    return item.Trim();
                 }
             }
             return "";
@@ -770,7 +769,7 @@ namespace ReportScript
             {
                 string strOut = PrepareTextBoxLine(param, line);
                 if (strOut != null)
-                    result = (result == "" ? strOut.ToString() : result + "\n" + strOut.ToString());
+                    result = (result == "" ? strOut : result + "\n" + strOut);
             }
             richTextBox.Dispose();
             return result;
