@@ -20,6 +20,16 @@ namespace GenerateXls.Tests
         }
 
         [Fact]
+        public void NamesThatBeginLongerNamesAreReplacedLongestFirst()
+        {
+            DataSet ds = new DataSet();
+            ds.Table("T", "Qty:int,Qty2:int", new object[] { 1, 10 }, new object[] { 4, 2 }, new object[] { 5, 7 });
+            string tpl = H.Template(H.Sheet("S", "@<#SheetCode=S#>", "<#Region=R#>|<#Table=T#>", "@<#Q=T.Qty#><#QQ=T.Qty2#>|FX(T.Qty-T.Qty2)", "<#EndRegion#>",
+                "<#Region#>", "|<#FSum(S.Q<S.QQ;B)#>", "<#EndRegion#>"));
+            Assert.Equal("1: |=1-10\n2: |=4-2\n3: |=5-7\n4: |=SUM(B1,B3)\n", H.Rows(H.Run(ds, tpl, null), 0));
+        }
+
+        [Fact]
         public void FieldValuesAreTypedAndCriteriaPickOneRow()
         {
             DataSet ds = new DataSet();
