@@ -364,8 +364,13 @@ namespace tellaRo
                         else if (c == ')')
                             parenthesisCount--;
                     }
+                    // Parameters are kept longest first, so that replacing them never corrupts a
+                    // longer name that starts with a shorter one, such as "T.A" and "T.AB".
                     if ((item != "") && (prms.IndexOf(item) < 0))
-                        prms.Add(item);
+                    {
+                        int pos = prms.FindIndex(p => p.Length < item.Length);
+                        prms.Insert(pos < 0 ? prms.Count : pos, item);
+                    }
                     // Scanning resumes after the character that ended the name, so that one
                     // delimiter is never checked itself; a quote in that position does not toggle
                     // the string state.
@@ -406,9 +411,6 @@ namespace tellaRo
             formula = string.Format("IF({0};1;0)", formula);
             if (prms != null)
             {
-                // Longest names are replaced first, so a name that is a prefix of another does not
-                // corrupt the longer name.
-                prms.Sort((x, y) => y.Length.CompareTo(x.Length));
                 for (int i = 0; i < prms.Count; i++)
                 {
                     string s = GetRowValue(xls, prms[i], curRow, row);
@@ -824,23 +826,6 @@ namespace tellaRo
 
             bool formula = false;
             bool expNum = false;
-            bool swapped = prms.Count > 1;
-
-            // Parameters are sorted longest first before replacement, so a name that is a prefix
-            // of another, such as "T.A" and "T.AB", does not corrupt the longer name.
-            while (swapped)
-            {
-                swapped = false;
-                for (int i = 0; i < prms.Count - 1; i++)
-                    if (prms[i].Length < prms[i + 1].Length)
-                    {
-                        string p = prms[i];
-                        prms[i] = prms[i + 1];
-                        prms[i + 1] = p;
-                        swapped = true;
-                        break;
-                    }
-            }
             bool ok = true;
             for (int i = 0; i < prms.Count; i++)
             {
